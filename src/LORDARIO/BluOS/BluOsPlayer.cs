@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Net;
-using Communication;
 using LogicModule.Nodes.Helpers;
 using System.Xml.Serialization;
 using System.IO;
