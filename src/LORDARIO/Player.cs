@@ -199,6 +199,7 @@ namespace LORDARIO
                 {
                     mute = value;
                     SendMute(value);
+                    MuteChanged?.Invoke(this, value);
                 }
             }
         }
@@ -232,6 +233,7 @@ namespace LORDARIO
                 {
                     shuffle = value;
                     SendShuffle(value);
+                    ShuffleChanged?.Invoke(this, value);
                 }
             }
         }
@@ -265,6 +267,7 @@ namespace LORDARIO
                 {
                     repeat = value;
                     SendRepeat(value);
+                    RepeatChanged?.Invoke(this, value);
                 }
             }
         }

@@ -25,7 +25,6 @@ namespace fenrania.logic.BlueOS {
         private SchedulerToken volumeSchedulerToken = null;
         private SchedulerToken volumeDelayToken = null;
         private SchedulerToken volumeUpDownToken = null;
-        private int volumeChangeCont = 0;
         private int volumeChangeCount = 0;
 
         /// <summary>
@@ -1093,7 +1092,7 @@ namespace fenrania.logic.BlueOS {
                 _schedulerService.Remove(volumeDelayToken);
                 volumeDelayToken = null;
             }
-            volumeChangeCont++;
+            volumeChangeCount++;
             if (volumeSchedulerToken != null) {
                 _schedulerService.Remove(volumeSchedulerToken);
             }
@@ -1341,7 +1340,7 @@ namespace fenrania.logic.BlueOS {
                 player.registerInitialized(null);
                 player.registerConnectedChanged(null);
                 player.registerVolumeChanged(null);
-                player.registerConnectedChanged(null);
+                player.registerMuteChanged(null);
                 player.registerPlayingStateChanged(null);
                 player.registerPausedStateChanged(null);
                 player.registerStoppedStateChanged(null);
@@ -1350,6 +1349,9 @@ namespace fenrania.logic.BlueOS {
                 player.registerAlbumChanged(null);
                 player.registerCoverArtUrlChanged(null);
                 player.registerPresetChanged(null);
+                player.registerShuffleChanged(null);
+                player.registerRepeateStateChanged(null);
+                player.registerGroupedStateChanged(null);
                 player.StopListening();
                 player.ClearSlaves();
             }
