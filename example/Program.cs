@@ -14,10 +14,7 @@ namespace Example {
     /// name, runs Execute after each input and prints every output each time it is set.
     /// </summary>
     public sealed class NodeHost : IDisposable {
-        private readonly TextWriter output;
-
         public NodeHost(TextWriter output) {
-            this.output = output;
             Node = new BlueSound(new NodeContext());
             foreach (PropertyInfo port in Ports<OutputAttribute>()) {
                 string name = port.Name;
@@ -53,7 +50,7 @@ namespace Example {
             Node.Execute();
             foreach (PropertyInfo port in Ports<InputAttribute>()) {
                 object valueObject = port.GetValue(Node);
-                valueObject?.GetType().GetProperty("WasSet").SetValue(valueObject, false);
+                valueObject.GetType().GetProperty("WasSet").SetValue(valueObject, false);
             }
         }
 
