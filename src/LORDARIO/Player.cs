@@ -175,6 +175,11 @@ namespace LORDARIO
 
         public void SetVolumeRelative(int percent)
         {
+            // No step can be taken from a volume that has not been received yet.
+            if (volume == int.MinValue)
+            {
+                return;
+            }
             volume += percent;
             if (volume > 100)
             {

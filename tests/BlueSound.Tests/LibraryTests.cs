@@ -107,6 +107,7 @@ namespace BlueSound.Tests
         {
             using var rig = new Rig();
             var player = new BluOsPlayer("127.0.0.1", rig.Device.Port);
+            player.SetVolumeRelative(-5);
             player.StartListening();
             try
             {

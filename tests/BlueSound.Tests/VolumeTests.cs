@@ -41,7 +41,7 @@ namespace BlueSound.Tests
         [Fact]
         public void OneInputStepsByTwo()
         {
-            using var rig = new Rig("VolumeMode=1 Input (0 = down, 1 = up)").Started();
+            using var rig = new Rig().Started();
 
             rig.Host.Input("VolumeUpDown=true");
             Eventually(() => rig.Node.Volume.Value == 32);
@@ -61,6 +61,7 @@ namespace BlueSound.Tests
             Assert.Equal(new[] { "GET /Volume?level=35&tell_slaves=1", "GET /Volume?level=40&tell_slaves=1" }, rig.Requests.Where(r => r.Contains("level")).Take(2));
             double top = rig.Node.Volume.Value;
 
+            rig.Host.Input("VolumeDown=true");
             rig.Host.Input("VolumeDown=true");
             Eventually(() => rig.Node.Volume.Value <= top - 10);
             rig.Host.Input("VolumeDown=false");

@@ -11,7 +11,7 @@ namespace LORDARIO.BluOS
 {
     public class BluOsPlayer : Player
     {
-        static String etag = "";
+        String etag = "";
         CancellationTokenSource src;
         List<SlavePlayer> slavePlayerList;
         int cnt = 0;
@@ -41,9 +41,9 @@ namespace LORDARIO.BluOS
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
                 request.Method = "GET";
-                HttpWebResponse webResponse = (HttpWebResponse)request.GetResponse();
+                using HttpWebResponse webResponse = (HttpWebResponse)request.GetResponse();
                 Stream s = webResponse.GetResponseStream();
-                StreamReader readStream = new StreamReader(s);
+                using StreamReader readStream = new StreamReader(s);
                 return readStream.ReadToEnd();
             }
             catch (Exception)
@@ -247,23 +247,28 @@ namespace LORDARIO.BluOS
 
         private string HttpGetRequest(string url, CancellationToken? ct)
         {
+            CancellationTokenRegistration registration = default;
             try
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                 if (ct != null)
                 {
-                    ct.GetValueOrDefault().Register(() => request.Abort());
+                    registration = ct.GetValueOrDefault().Register(() => request.Abort());
                 }
 
                 request.Method = "GET";
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 Stream stream = response.GetResponseStream();
-                StreamReader reader = new StreamReader(stream);
+                using StreamReader reader = new StreamReader(stream);
                 return reader.ReadToEnd();
             }
             catch (Exception)
             {
                 return "";
+            }
+            finally
+            {
+                registration.Dispose();
             }
 
         }
@@ -282,13 +287,13 @@ namespace LORDARIO.BluOS
                     {
                         try
                         {
-                            while (isPolling && !src.Token.IsCancellationRequested)
+                            while (isPolling && !token.IsCancellationRequested)
                             {
                                 String response = null;
                                 //Timeout nach dem Query muss mit einem Offset von größer als 5s der Timeout im
                                 //Request stehen, in diesem Fall = 60 
                                 string statusUrl = $"http://{IPAddress}:{Port}/Status?timeout={60}&etag={etag}";
-                                response = HttpGetRequest(statusUrl, src.Token);
+                                response = HttpGetRequest(statusUrl, token);
                                 if (!String.IsNullOrEmpty(response))
                                 {
                                     if (!IsConnected)

@@ -56,6 +56,7 @@ namespace fenrania.logic.BlueOS {
             // the value is set.
             VolumeMode = typeService.CreateEnum("VOLUMEMODE", "VolumeMode", VolumeModes, VOL_MODE_1);
             VolumeMode.ValueSet += (sender, e) => { UpdateVolumeMode(); };
+            VolumeMode.Value = VOL_MODE_1;
 
             VolumeAbsolut = typeService.CreateDouble("FLOAT", "VolumeAbsolut");
             VolumeAbsolut.MinValue = 0.0;
@@ -1139,6 +1140,9 @@ namespace fenrania.logic.BlueOS {
         /// reschedules itself every 500 ms while the volume is above 0.
         /// </summary>
         private void StartVolumeDown() {
+            // Any earlier ramp or pending volume output timer is cancelled first, so only one ramp
+            // runs at a time.
+            StopVolumeUpOrDown();
             // The step is computed from the Volume output, which follows the player's reports. The
             // ramp therefore depends on the player reporting each new level back.
             int l = (int)Volume.Value - 5;
@@ -1373,6 +1377,10 @@ namespace fenrania.logic.BlueOS {
         }
 
         public void Dispose() {
+            StopVolumeUpOrDown();
+            if (volumeDelayToken != null) {
+                _schedulerService.Remove(volumeDelayToken);
+            }
             StopPlayer();
         }
 
