@@ -882,7 +882,7 @@ namespace fenrania.logic.BlueOS {
                 }
             }
 
-            int l = 0;
+            int level = 0;
             if (CheckInput(VolumeDimm)) {
                 // The dimming value is read as a magnitude and its sign gives the direction. Only
                 // the exact magnitudes 1, 3, 6, 12, 25, 50 and 100 map to step levels 1 to 7. For
@@ -890,34 +890,34 @@ namespace fenrania.logic.BlueOS {
                 // level 0.
                 switch ((int)Math.Abs(VolumeDimm.Value)) {
                     case 1:
-                        l = 1;
+                        level = 1;
                         break;
                     case 3:
-                        l = 2;
+                        level = 2;
                         break;
                     case 6:
-                        l = 3;
+                        level = 3;
                         break;
                     case 12:
-                        l = 4;
+                        level = 4;
                         break;
                     case 25:
-                        l = 5;
+                        level = 5;
                         break;
                     case 50:
-                        l = 6;
+                        level = 6;
                         break;
                     case 100:
-                        l = 7;
+                        level = 7;
                         break;
                     default:
-                        l = 0;
+                        level = 0;
                         break;
                 }
 
                 // Level 0 is the stop telegram of the dimming mode, so it ends any running
                 // continuous ramp.
-                if (l == 0) {
+                if (level == 0) {
                     StopVolumeUpOrDown();
                 } else {
                     if (VolumeDimm.Value > 0) {
@@ -925,13 +925,13 @@ namespace fenrania.logic.BlueOS {
                         // step level. With it off, one telegram starts the 500 ms ramp, which runs
                         // until a stop telegram arrives or a limit is reached.
                         if (TelegramRepetition.Value == true) {
-                            player.VolumeUp(l);
+                            player.VolumeUp(level);
                         } else {
                             StartVolumeUp();
                         }
                     } else {
                         if (TelegramRepetition.Value == true) {
-                            player.VolumeDown(l);
+                            player.VolumeDown(level);
                         } else {
                             StartVolumeDown();
                         }
@@ -1123,12 +1123,12 @@ namespace fenrania.logic.BlueOS {
             // Any earlier ramp or pending volume output timer is cancelled first, so only one ramp
             // runs at a time.
             StopVolumeUpOrDown();
-            int l = (int)Volume.Value + 5;
-            if (l > 100) {
-                l = 100;
+            int newVolume = (int)Volume.Value + 5;
+            if (newVolume > 100) {
+                newVolume = 100;
             }
-            player.Volume = l;
-            if (l < 100) {
+            player.Volume = newVolume;
+            if (newVolume < 100) {
                 // The token is overwritten on each tick, so it always refers to the next pending
                 // tick. StopVolumeUpOrDown can therefore cancel the ramp at any point.
                 volumeUpDownToken = _schedulerService.InvokeIn(TimeSpan.FromMilliseconds(500), StartVolumeUp);
@@ -1145,12 +1145,12 @@ namespace fenrania.logic.BlueOS {
             StopVolumeUpOrDown();
             // The step is computed from the Volume output, which follows the player's reports. The
             // ramp therefore depends on the player reporting each new level back.
-            int l = (int)Volume.Value - 5;
-            if (l < 0) {
-                l = 0;
+            int newVolume = (int)Volume.Value - 5;
+            if (newVolume < 0) {
+                newVolume = 0;
             }
-            player.Volume = l;
-            if (l > 0) {
+            player.Volume = newVolume;
+            if (newVolume > 0) {
                 volumeUpDownToken = _schedulerService.InvokeIn(TimeSpan.FromMilliseconds(500), StartVolumeDown);
             }
         }
