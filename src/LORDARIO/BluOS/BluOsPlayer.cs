@@ -292,7 +292,7 @@ namespace LORDARIO.BluOS
                                 String response = null;
                                 //Timeout nach dem Query muss mit einem Offset von größer als 5s der Timeout im
                                 //Request stehen, in diesem Fall = 60 
-                                string statusUrl = $"http://{IPAddress}:{Port}/Status?timeout={60}&etag={etag}";
+                                string statusUrl = $"http://{IPAddress}:{Port}/Status?timeout=60&etag={etag}";
                                 response = HttpGetRequest(statusUrl, token);
                                 if (!String.IsNullOrEmpty(response))
                                 {
